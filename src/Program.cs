@@ -1,8 +1,12 @@
 using System.Runtime.InteropServices;
 using System.Security.Principal;
+#if WINDOWS
 using System.Windows;
+#endif
 using PrescriptionGatewayService.Configuration;
+#if WINDOWS
 using PrescriptionGatewayService.Gui;
+#endif
 using PrescriptionGatewayService.Models;
 using PrescriptionGatewayService.Services;
 using Microsoft.Extensions.Configuration;
@@ -35,6 +39,7 @@ class Program
 
         if (!runAsService)
         {
+#if WINDOWS
             // The GUI process needs elevation; the service process never re-launches itself.
             if (!IsElevated())
             {
@@ -60,6 +65,11 @@ class Program
             // Run GUI and BLOCK on Main thread until window closes
             app.Run(new MainWindow(debugLogging, instance));
             return;
+#else
+            Console.Error.WriteLine("The configuration GUI needs the Windows build; start the service with --service [--instance NAME].");
+            Environment.ExitCode = 1;
+            return;
+#endif
         }
 
         // Service mode: Configure file logger FIRST
@@ -220,6 +230,7 @@ class Program
 
         Console.Error.WriteLine(message);
 
+#if WINDOWS
         if (!runAsService)
         {
             try
@@ -232,6 +243,7 @@ class Program
                 // No interactive desktop — the stderr output is enough.
             }
         }
+#endif
 
         Environment.ExitCode = 2;
     }
@@ -243,6 +255,7 @@ class Program
         return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
     }
 
+#if WINDOWS
     /// <summary>
     /// Re-launches this same process with UAC elevation (runas) and lets the elevated copy carry
     /// the GUI from here.
@@ -276,6 +289,7 @@ class Program
                 "Obmetro.io Gateway", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
+#endif
 
     static void LogStartupEnvironment(PrescriptionGatewaySettings appSettings, GatewayInstance instance,
                    string settingsFilePath, string logDirectory, LogEventLevel logLevel)
