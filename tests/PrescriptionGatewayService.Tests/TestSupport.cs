@@ -84,18 +84,19 @@ public sealed class ApiStandIn : IDisposable
     {
     }
 
+#if DEBUG
+    internal const string Configuration = "Debug";
+#else
+    internal const string Configuration = "Release";
+#endif
+
     internal ApiStandIn(string minVersion)
     {
-#if DEBUG
-        const string configuration = "Debug";
-#else
-        const string configuration = "Release";
-#endif
         var root = TestSupport.RepoRoot;
         BaseUrl = $"https://localhost:{TestSupport.FreePort()}";
         _process = Process.Start(new ProcessStartInfo("dotnet",
         [
-            Path.Combine(root, "stubs/ApiStandIn/bin", configuration, "net10.0/ApiStandIn.dll"),
+            Path.Combine(root, "stubs/ApiStandIn/bin", Configuration, "net10.0/ApiStandIn.dll"),
             "--urls", BaseUrl.Replace("localhost", "127.0.0.1"), $"--Token={Token}", $"--MinVersion={minVersion}",
             $"--Kestrel:Certificates:Default:Path={root}/.run/cert.pem",
             $"--Kestrel:Certificates:Default:KeyPath={root}/.run/key.pem"
@@ -199,5 +200,30 @@ internal sealed class Gateway : IAsyncDisposable
         PermissionCheckFiles.Dispose();
         await Log.CloseAndFlushAsync();
         Directory.Delete(DataDirectory, true);
+    }
+}
+
+/// <summary>The SQL Server stand-in from stubs/SqlServerStandIn with its seed, on a free port.</summary>
+public sealed class SqlServerStandIn : IDisposable
+{
+    private readonly Process _process;
+
+    public SqlServerStandIn()
+    {
+        var directory = Path.Combine(TestSupport.RepoRoot, "stubs/SqlServerStandIn/bin", ApiStandIn.Configuration, "net10.0");
+        var port = TestSupport.FreePort();
+        _process = Process.Start(new ProcessStartInfo("dotnet",
+            [Path.Combine(directory, "SqlServerStandIn.dll"), port.ToString(), Path.Combine(directory, "seed.sql")])
+        { RedirectStandardOutput = true })!;
+        Assert.Contains("listening", _process.StandardOutput.ReadLine());
+        ConnectionString = $"Server=127.0.0.1,{port};Database=praxis;User Id=sa;Password=standin;Encrypt=False;Connect Timeout=5";
+    }
+
+    public string ConnectionString { get; }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit();
     }
 }
