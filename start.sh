@@ -27,19 +27,16 @@ fi
 
 rm -rf .run/gateway
 cp -r src/bin/Release/net10.0 .run/gateway
-python3 - "$API_PORT" <<'PY'
-import json, sys
+python3 - "$API_PORT" "$API_TOKEN" "$CONNECTION_STRING" <<'PY'
+import json, os, sys
+port, token, connection_string = sys.argv[1:]
 path = ".run/gateway/appsettings.json"
 settings = json.load(open(path))
-settings["PrescriptionGateway"]["ApiBaseUrl"] = f"https://localhost:{sys.argv[1]}"
+settings["PrescriptionGateway"]["ApiBaseUrl"] = f"https://localhost:{port}"
 json.dump(settings, open(path, "w"), indent=2)
-PY
-
-python3 - "$API_TOKEN" "$CONNECTION_STRING" <<'PY'
-import json, os, sys
 path = "/usr/share/PrescriptionGateway/instances/demo/settings.json"
-settings = json.load(open(path)) if os.path.exists(path) else {"api_token": sys.argv[1]}
-settings["connection_string"] = sys.argv[2]
+settings = json.load(open(path)) if os.path.exists(path) else {"api_token": token}
+settings["connection_string"] = connection_string
 os.makedirs(os.path.dirname(path), exist_ok=True)
 json.dump(settings, open(path, "w"), indent=2)
 PY
