@@ -118,22 +118,8 @@ internal sealed class TdsSession(TcpClient client, SqliteConnection db)
         return true;
     }
 
-    private bool ReadExactly(byte[] buffer)
-    {
-        var read = 0;
-        while (read < buffer.Length)
-        {
-            var count = _stream.Read(buffer, read, buffer.Length - read);
-            if (count == 0)
-            {
-                return false;
-            }
-
-            read += count;
-        }
-
-        return true;
-    }
+    private bool ReadExactly(byte[] buffer) =>
+        _stream.ReadAtLeast(buffer, buffer.Length, throwOnEndOfStream: false) == buffer.Length;
 
     private void Send(byte[] data)
     {
