@@ -403,9 +403,9 @@ public sealed class GatewayInstance
                 {
                     // Folder names failing validation, such as upper case or more than 12
                     // characters, are skipped rather than lower-cased, unlike service name
-                    // suffixes.
+                    // suffixes. A folder named default is skipped too: Default is placed first below.
                     var name = Path.GetFileName(directory);
-                    if (IsValidInstanceName(name))
+                    if (IsValidInstanceName(name) && !string.Equals(name, DefaultName, StringComparison.Ordinal))
                     {
                         names.Add(name);
                     }

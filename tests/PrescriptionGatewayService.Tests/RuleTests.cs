@@ -38,6 +38,26 @@ public class RuleTests
     }
 
     [Fact]
+    public void DiscoverListsTheDefaultInstanceOnceEvenWithADefaultFolder()
+    {
+        var folder = Path.Combine(GatewayInstance.InstancesRootDirectory, GatewayInstance.DefaultName);
+        var existed = Directory.Exists(folder);
+        Directory.CreateDirectory(folder);
+        try
+        {
+            var instances = GatewayInstance.Discover(includeServices: false);
+            Assert.Same(GatewayInstance.Default, Assert.Single(instances, i => i.Instance.IsDefault).Instance);
+        }
+        finally
+        {
+            if (!existed)
+            {
+                Directory.Delete(folder);
+            }
+        }
+    }
+
+    [Fact]
     public void SettingsFileKeepsDefaultsForAbsentFieldsAndIsCreatedWhenMissing()
     {
         var dir = Directory.CreateTempSubdirectory("settings-test").FullName;
