@@ -1,4 +1,5 @@
 using System;
+using PrescriptionGatewayService.Models;
 
 namespace PrescriptionGatewayService.Configuration;
 
@@ -21,7 +22,7 @@ public class PrescriptionGatewaySettings
     /// Path for the user-editable settings file.
     /// </summary>
     public string SettingsFilePath { get; set; } =
-        System.IO.Path.Combine(GetDefaultDataDirectory(), "settings.json");
+        System.IO.Path.Combine(GetDefaultDataDirectory(), GatewayInstance.SettingsFileName);
 
     /// <summary>
     /// Log level for the Windows service's own log (separate from remote logging).
@@ -62,13 +63,12 @@ public class PrescriptionGatewaySettings
 public class FileVersionSettings
 {
     /// <summary>
-    /// Each default matches FileEnvelopeTypes.CurrentVersion ("1"). The values are strings, so a
-    /// version is not limited to a number.
+    /// The values are strings, so a version is not limited to a number.
     /// </summary>
-    public string MedicationRequest { get; set; } = "1";
-    public string MedicationResponse { get; set; } = "1";
-    public string Prescription { get; set; } = "1";
-    public string PrescriptionStatus { get; set; } = "1";
-    public string PermissionCheckRequest { get; set; } = "1";
-    public string PermissionCheckResponse { get; set; } = "1";
+    public string MedicationRequest { get; set; } = FileEnvelopeTypes.CurrentVersion;
+    public string MedicationResponse { get; set; } = FileEnvelopeTypes.CurrentVersion;
+    public string Prescription { get; set; } = FileEnvelopeTypes.CurrentVersion;
+    public string PrescriptionStatus { get; set; } = FileEnvelopeTypes.CurrentVersion;
+    public string PermissionCheckRequest { get; set; } = FileEnvelopeTypes.CurrentVersion;
+    public string PermissionCheckResponse { get; set; } = FileEnvelopeTypes.CurrentVersion;
 }

@@ -51,7 +51,7 @@ namespace PrescriptionGatewayService.Services
             }
 
             // Write to the hidden .tmp directory and move into place so no partial file is ever seen
-            var tmpDirectory = ExchangeFileGuard.EnsureWorkingSubdirectory(outputDir, ".tmp");
+            var tmpDirectory = ExchangeFileGuard.EnsureWorkingSubdirectory(outputDir, DirectoryWatcher.TmpSubdirectory);
             var requestFile = new MedicationRequestFile
             {
                 Uuid = request.Uuid,
@@ -64,7 +64,7 @@ namespace PrescriptionGatewayService.Services
 
             var envelope = new FileEnvelope<MedicationRequestFile>
             {
-                Type = "MedicationRequest",
+                Type = FileEnvelopeTypes.MedicationRequest,
                 Version = _appSettings.FileVersions.MedicationRequest,
                 Data = requestFile
             };
@@ -94,10 +94,10 @@ namespace PrescriptionGatewayService.Services
                 throw new InvalidOperationException($"Medication request uuid is not a valid UUID: '{responseFile.Uuid}'");
             }
 
-            var tmpDirectory = ExchangeFileGuard.EnsureWorkingSubdirectory(responseInputDir, ".tmp");
+            var tmpDirectory = ExchangeFileGuard.EnsureWorkingSubdirectory(responseInputDir, DirectoryWatcher.TmpSubdirectory);
             var envelope = new FileEnvelope<MedicationResponseFile>
             {
-                Type = "MedicationResponse",
+                Type = FileEnvelopeTypes.MedicationResponse,
                 Version = _appSettings.FileVersions.MedicationResponse,
                 Data = responseFile
             };
@@ -176,7 +176,7 @@ namespace PrescriptionGatewayService.Services
                 if (File.Exists(filePath))
                 {
                     var directory = Path.GetDirectoryName(filePath) ?? string.Empty;
-                    var processedDir = ExchangeFileGuard.EnsureWorkingSubdirectory(directory, ".sent");
+                    var processedDir = ExchangeFileGuard.EnsureWorkingSubdirectory(directory, DirectoryWatcher.SentSubdirectory);
                     var fileName = Path.GetFileName(filePath);
                     var archivePath = Path.Combine(processedDir, fileName);
                     // Overwrite means a later response with the same uuid replaces the earlier
@@ -244,9 +244,9 @@ namespace PrescriptionGatewayService.Services
 
                 // A file of the wrong type is quarantined rather than retried; only the case of
                 // the type name is ignored.
-                if (!string.Equals(envelope.Type, "MedicationResponse", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(envelope.Type, FileEnvelopeTypes.MedicationResponse, StringComparison.OrdinalIgnoreCase))
                 {
-                    QuarantineResponseFile(filePath, $"unexpected type '{envelope.Type}' (expected '{"MedicationResponse"}')");
+                    QuarantineResponseFile(filePath, $"unexpected type '{envelope.Type}' (expected '{FileEnvelopeTypes.MedicationResponse}')");
                     return InboundReadOutcome.Done;
                 }
 

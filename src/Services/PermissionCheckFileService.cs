@@ -47,10 +47,10 @@ namespace PrescriptionGatewayService.Services
         /// </summary>
         public void WritePermissionCheckRequest(PermissionCheckRequestFile request, string outputDir)
         {
-            var tmpDirectory = ExchangeFileGuard.EnsureWorkingSubdirectory(outputDir, ".tmp");
+            var tmpDirectory = ExchangeFileGuard.EnsureWorkingSubdirectory(outputDir, DirectoryWatcher.TmpSubdirectory);
             var envelope = new FileEnvelope<PermissionCheckRequestFile>
             {
-                Type = "PermissionCheckRequest",
+                Type = FileEnvelopeTypes.PermissionCheckRequest,
                 Version = _appSettings.FileVersions.PermissionCheckRequest,
                 Data = request
             };
@@ -158,9 +158,9 @@ namespace PrescriptionGatewayService.Services
                     return InboundReadOutcome.Done;
                 }
 
-                if (!string.Equals(envelope.Type, "PermissionCheckResponse", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(envelope.Type, FileEnvelopeTypes.PermissionCheckResponse, StringComparison.OrdinalIgnoreCase))
                 {
-                    DiscardResponseFile(filePath, $"unexpected type '{envelope.Type}' (expected '{"PermissionCheckResponse"}')");
+                    DiscardResponseFile(filePath, $"unexpected type '{envelope.Type}' (expected '{FileEnvelopeTypes.PermissionCheckResponse}')");
                     return InboundReadOutcome.Done;
                 }
 

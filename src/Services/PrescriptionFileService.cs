@@ -51,10 +51,10 @@ namespace PrescriptionGatewayService.Services
             }
 
             // Uuid validated above, so the file name is a single segment inside outputDir.
-            var tmpDirectory = ExchangeFileGuard.EnsureWorkingSubdirectory(outputDir, ".tmp");
+            var tmpDirectory = ExchangeFileGuard.EnsureWorkingSubdirectory(outputDir, DirectoryWatcher.TmpSubdirectory);
             var envelope = new FileEnvelope<Prescription>
             {
-                Type = "Prescription",
+                Type = FileEnvelopeTypes.Prescription,
                 Version = _appSettings.FileVersions.Prescription,
                 Data = prescription
             };
@@ -132,9 +132,9 @@ namespace PrescriptionGatewayService.Services
                     return InboundReadOutcome.Done;
                 }
 
-                if (!string.Equals(envelope.Type, "PrescriptionStatus", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(envelope.Type, FileEnvelopeTypes.PrescriptionStatus, StringComparison.OrdinalIgnoreCase))
                 {
-                    QuarantineStatusFile(filePath, $"unexpected type '{envelope.Type}' (expected '{"PrescriptionStatus"}')");
+                    QuarantineStatusFile(filePath, $"unexpected type '{envelope.Type}' (expected '{FileEnvelopeTypes.PrescriptionStatus}')");
                     return InboundReadOutcome.Done;
                 }
 
@@ -155,7 +155,7 @@ namespace PrescriptionGatewayService.Services
                 }
 
                 // A status message is usable even without a uuid: the file name carries it
-                var uuid = !string.IsNullOrEmpty(statusUpdate.Uuid) ? statusUpdate.Uuid! : fileNameWithoutExtension;
+                var uuid = !string.IsNullOrEmpty(statusUpdate.Uuid) ? statusUpdate.Uuid : fileNameWithoutExtension;
 
                 // The uuid from the file name is held to the same canonical form, so a file named
                 // e.g. "abc.json" without a uuid in the payload is quarantined.
