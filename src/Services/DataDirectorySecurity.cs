@@ -1,6 +1,7 @@
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Extensions.Logging;
+using PrescriptionGatewayService.Configuration;
 using PrescriptionGatewayService.Models;
 
 namespace PrescriptionGatewayService.Services;
@@ -76,12 +77,12 @@ public static class DataDirectorySecurity
                 continue;
             }
 
-            var instancesDirectory = Path.Combine(dataDirectory, "instances");
+            var instancesDirectory = Path.Combine(dataDirectory, GatewayInstance.InstancesFolderName);
             // Granting the users group access to the data directory itself, the logs folder or
             // anything overlapping "instances" would reopen what ProtectDataDirectory just closed,
             // since the exchange grants inherit to everything below them.
             if (IsSamePath(directory, dataDirectory)
-                || IsInside(directory, Path.Combine(dataDirectory, "logs"))
+                || IsInside(directory, Path.Combine(dataDirectory, GatewayInstance.LogFolderName))
                 || IsInside(directory, instancesDirectory)
                 || IsInside(instancesDirectory, directory))
             {
@@ -249,7 +250,7 @@ public static class DataDirectorySecurity
         try
         {
             var info = new DirectoryInfo(dataDirectory);
-            var logsDirectory = new DirectoryInfo(Path.Combine(dataDirectory, "logs"));
+            var logsDirectory = new DirectoryInfo(Path.Combine(dataDirectory, GatewayInstance.LogFolderName));
             IEnumerable<FileSystemInfo> files = info.EnumerateFiles();
             var logs = logsDirectory.Exists
                 ? new FileSystemInfo[] { logsDirectory }.Concat(logsDirectory.EnumerateFileSystemInfos("*", SearchOption.AllDirectories))
@@ -385,7 +386,7 @@ public static class DataDirectorySecurity
         settings.PermissionCheckRequestOutputDir,
         settings.PermissionCheckResponseInputDir
     }
-        .Where(p => !string.IsNullOrWhiteSpace(p!))
+        .Where(p => !string.IsNullOrWhiteSpace(p))
         .Distinct(StringComparer.OrdinalIgnoreCase)
-        .ToList()!;
+        .ToList();
 }
